@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MyCapture.Tests {
+    // 프로그램(App)을 UI 스레드 하나에 띄워 두고, 시험은 그 스레드에 일을 시킨다 (Program.Main 처럼 Application.Run)
+    static class Harness {
+        static Form host;
+        static App app;
+        public static string Dir = AppDomain.CurrentDomain.BaseDirectory;
+
+        public static App App { get { Start(); return app; } }
+
+        static void Start() {
+            if (host != null) return;
+            File.WriteAllText(Path.Combine(Dir, "마이캡처_설정.txt"), "color=#8EA9DB\r\nfirst_run_done=1\r\nhotkey_set=0\r\nlinks_made=1\r\n");
+            var ready = new ManualResetEvent(false);
+            var ui = new Thread(() => {
+                host = new Form(); IntPtr h = host.Handle;
+                app = new App(new[] { "--tray" });
+                ready.Set();
+                Application.Run(app);
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            ready.WaitOne();
+            // 끝날 때 UI 스레드를 먼저 닫는다 (그냥 두면 Mono 가 그리는 도중에 끊어 시끄럽다)
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { host.Invoke(new Action(Application.ExitThread)); ui.Join(3000); } catch { } };
+        }
+
+        public static void On(Action a) { Start(); host.Invoke(a); }
+        public static T On<T>(Func<T> f) { Start(); return (T)host.Invoke(f); }
+        // 모달 창을 띄우는 일은 기다리지 않고 시킨다
+        public static void Begin(Action a) { Start(); host.BeginInvoke(a); }
+
+        public static bool Wait(Func<bool> ok, int ms = 10000) {
+            for (int t = 0; t < ms; t += 50) { if (On(ok)) return true; Thread.Sleep(50); }
+            return false;
+        }
+        public static T Open<T>() where T : Form { return On(() => Application.OpenForms.OfType<T>().LastOrDefault()); }
+    }
+}
