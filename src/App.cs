@@ -408,6 +408,7 @@ namespace MyCapture {
                         // The replay feeds recorded frames and wheel steps instead of the live
                         // screen and mouse. Its waits are scaled to zero.
                         job.GrabFn = rp.Grab; job.WheelFn = rp.Wheel; job.UseMouse = false; job.SleepScale = 0;
+                        job.ExtendBottom = rp.RR.Bottom;   // 녹화 때 넓힌 창 아래 끝까지
                         job.Notice = "진단 모드: 화면 " + rec.Positions + "곳을 _진단 폴더에 저장했습니다.";
                         job.Run();
                     }
@@ -438,7 +439,7 @@ namespace MyCapture {
             if (job.Cancel) Toast.Show("자동 스크롤 캡처를 취소했습니다", "클립보드에 복사하지 않았습니다");
             else if (copied) {
                 string warn = job.Warnings > 0 ? "⚠ " + job.Warnings + "곳이 어긋났을 수 있습니다 — 붙여 넣은 뒤 살펴보세요" : null;
-                Toast.Show("✔ 클립보드에 복사했습니다 (그림 1장 · " + Last.Width + " × " + Last.Height + ")", "붙여넣을 곳에서 Ctrl+V" + (job.VideoFrames > 0 ? " · 동영상은 흰 칸" : ""), warn, null);
+                Toast.Show("✔ 클립보드에 복사했습니다 (그림 1장 · " + Last.Width + " × " + Last.Height + ")", "붙여넣을 곳에서 Ctrl+V" + (job.VideoFrames > 0 ? " · 동영상은 흰 칸" : ""), job.Notice ?? warn, null);
             }
             else if (existed) MessageBox.Show("클립보드에 복사하지 못했습니다.\n시계 옆 나의 캡처 아이콘 → [마지막 캡처 다시 복사]를 클릭해 보세요.", "나의 캡처 v2.0.3");
             else MessageBox.Show("스크롤 캡처를 하지 못했습니다." +

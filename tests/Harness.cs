@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -42,5 +44,25 @@ namespace MyCapture.Tests {
             return false;
         }
         public static T Open<T>() where T : Form { return On(() => Application.OpenForms.OfType<T>().LastOrDefault()); }
+
+        // 떠 있는 알림 창(MessageBox)의 글을 읽고 answer 단추로 닫는다
+        public static string Box(DialogResult answer = DialogResult.OK) {
+            Form box = null;
+            Wait(() => (box = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null);
+            return On(() => {
+                string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+                foreach (Button b in box.Controls.OfType<Button>()) if (b.DialogResult == answer) { b.PerformClick(); break; }
+                return text;
+            });
+        }
+
+        // 사람처럼 마우스·키보드 (xdotool), 클립보드 읽기 (xclip) — 출력을 돌려준다
+        public static string Run(string file, string args) {
+            var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true });
+            string o = p.StandardOutput.ReadToEnd(); p.WaitForExit();
+            return o;
+        }
+        public static void Xdo(string args) { Run("xdotool", args); Thread.Sleep(150); }
+        public static string ClipText() { return Run("xclip", "-selection clipboard -o"); }
     }
 }
