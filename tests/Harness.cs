@@ -31,7 +31,7 @@ namespace MyCapture.Tests {
             ui.Start();
             ready.WaitOne();
             // 끝날 때 UI 스레드를 먼저 닫는다 (그냥 두면 Mono 가 그리는 도중에 끊어 시끄럽다)
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { host.Invoke(new Action(Application.ExitThread)); ui.Join(3000); } catch { } };
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => { try { host.Invoke(new Action(Application.ExitThread)); ui.Join(3000); } catch { } };
         }
 
         public static void On(Action a) { Start(); host.Invoke(a); }
@@ -64,5 +64,11 @@ namespace MyCapture.Tests {
         }
         public static void Xdo(string args) { Run("xdotool", args); Thread.Sleep(150); }
         public static string ClipText() { return Run("xclip", "-selection clipboard -o"); }
+        // 클립보드의 그림 (../shared/tools/clip-image.py)
+        public static System.Drawing.Bitmap ClipImage() {
+            string png = Path.GetTempFileName();
+            Run("python3", "\"" + Path.Combine(Dir, "../../../../../shared/tools/clip-image.py") + "\" " + png);
+            using (var b = new System.Drawing.Bitmap(png)) { var c = new System.Drawing.Bitmap(b); File.Delete(png); return c; }
+        }
     }
 }
