@@ -174,8 +174,8 @@ namespace MyCapture {
             else if (c == "--scroll") Later(() => Scroll());
             else if (c == "--settings") ShowSettings(false);
             else if (c == "--copylast") CopyLast(true);
-            else if (c == "--main") ShowMain();
-            else { Later(() => Area()); }   // 인수 없이 실행 = 캡처
+            else if (c == "--main" || c == "--show") ShowMain();
+            else { Later(() => Area()); }   // 모르는 인수 = 캡처
         }
         // 바로 캡처하라는 명령(--area·--scroll)인가
         static bool IsAction(string c) { c = (c ?? "").Trim(); return c == "--area" || c == "--scroll"; }
