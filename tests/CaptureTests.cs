@@ -1,10 +1,7 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -40,23 +37,16 @@ namespace MyCapture.Tests {
         static bool Open() { return Harness.On(() => Application.OpenForms.OfType<SelectForm>().Any()); }
         static void Closed() { Assert.True(Harness.Wait(() => !Application.OpenForms.OfType<SelectForm>().Any())); }
 
-        static string Run(string exe, string args) {
-            using (Process p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 })) {
-                string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o;
-            }
-        }
-        static void X(string args) { Run("xdotool", args); Thread.Sleep(300); }
         static void Drag(int x1, int y1, int x2, int y2) {
-            X("mousemove " + x1 + " " + y1 + " mousedown 1 mousemove " + (x1 + x2) / 2 + " " + (y1 + y2) / 2 + " sleep 0.1 mousemove " + x2 + " " + y2 + " sleep 0.1 mouseup 1");
+            Harness.Xdo("mousemove " + x1 + " " + y1 + " mousedown 1 mousemove " + (x1 + x2) / 2 + " " + (y1 + y2) / 2 + " sleep 0.1 mousemove " + x2 + " " + y2 + " sleep 0.1 mouseup 1");
         }
-        static string Clip() { return Run("xclip", "-selection clipboard -o"); }
         // 위쪽 단추 줄의 단추·확인란을 클릭한다
         static void Press(SelectForm sf, string text) {
             Point p = Harness.On(() => {
                 Control c = sf.Controls[0].Controls.Cast<Control>().First(b => b.Text == text);
                 return c.PointToScreen(new Point(c.Width / 2, c.Height / 2));
             });
-            X("mousemove " + p.X + " " + p.Y + " click 1");
+            Harness.Xdo("mousemove " + p.X + " " + p.Y + " click 1");
         }
         static string ToastText() {
             return Harness.On(() => string.Join(" ", Application.OpenForms.OfType<Toast>().SelectMany(t => t.Controls.Cast<Control>()).Select(c => c.Text)));
@@ -67,13 +57,13 @@ namespace MyCapture.Tests {
             Harness.On(() => Clipboard.SetText("-"));
             Bitmap before = Harness.On(() => Harness.App.Last);
             // Esc · 오른쪽 클릭: 닫히고 아무것도 복사하지 않는다
-            Overlay(); X("key Escape"); Closed();
-            Overlay(); X("mousemove 300 300 click 3"); Closed();
+            Overlay(); Harness.Xdo("key Escape"); Closed();
+            Overlay(); Harness.Xdo("mousemove 300 300 click 3"); Closed();
             Assert.Same(before, Harness.On(() => Harness.App.Last));
-            Assert.Equal("-", Clip());
+            Assert.Equal("-", Harness.ClipText());
 
             // 클릭만, 너비 0 의 드래그: 고른 것이 없어 그대로 다시 드래그를 기다린다
-            Overlay(); X("mousemove 150 130 click 1"); Drag(150, 130, 150, 180);
+            Overlay(); Harness.Xdo("mousemove 150 130 click 1"); Drag(150, 130, 150, 180);
             Assert.True(Open());
             // 파랑·초록 경계(300)를 걸친 200×50
             Drag(150, 130, 350, 180); Closed();
@@ -89,14 +79,9 @@ namespace MyCapture.Tests {
         public void ColourToolClickCopiesPixelHex() {
             Harness.On(() => Clipboard.SetText("-"));
             SelectForm sf = Overlay(); Press(sf, "색 추출");
-            X("mousemove 400 150 click 1"); Closed();
-            Assert.Equal("#22AA44", Clip());
+            Harness.Xdo("mousemove 400 150 click 1"); Closed();
+            Assert.Equal("#22AA44", Harness.ClipText());
             Assert.Contains("#22AA44", ToastText());
-        }
-
-        // Mono 의 MessageBox 창은 글을 string 필드에 갖고 있다
-        static bool Says(Form f, string s) {
-            return f.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Any(x => x.FieldType == typeof(string) && ((string)x.GetValue(f) ?? "").Contains(s));
         }
 
         [Fact]
@@ -104,12 +89,12 @@ namespace MyCapture.Tests {
             Harness.On(() => Clipboard.SetText("-"));
             SelectForm.JoinLines = false;
             SelectForm sf = Overlay(); Press(sf, "텍스트 복사"); Drag(105, 210, 500, 350); Closed();
-            Assert.Equal(string.Join("\r\n", Lines), Clip());
+            Assert.Equal(string.Join("\r\n", Lines), Harness.ClipText());
             Assert.Contains("3줄", ToastText());
 
             // [한 줄로] 는 다음 캡처에도 남는다
             sf = Overlay(); Press(sf, "텍스트 복사"); Press(sf, "한 줄로"); Drag(105, 210, 500, 350); Closed();
-            Assert.Equal(string.Join(" ", Lines), Clip());
+            Assert.Equal(string.Join(" ", Lines), Harness.ClipText());
             Assert.True(SelectForm.JoinLines);
             sf = Overlay(); Press(sf, "텍스트 복사"); Drag(520, 210, 690, 390); Closed();
             Assert.Contains("글자를 찾지 못했습니다", ToastText());
@@ -121,9 +106,9 @@ namespace MyCapture.Tests {
             Environment.SetEnvironmentVariable("TESSDATA_PREFIX", empty);
             try {
                 sf = Overlay(); Press(sf, "텍스트 복사"); Drag(105, 210, 500, 350);
-                Form box = null;
-                Assert.True(Harness.Wait(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => Says(f, "광학 문자 인식"))) != null));
-                Harness.On(() => box.Close());
+                Assert.Contains("광학 문자 인식", Harness.Box());
+                // Mono 의 MessageBox 단추에는 DialogResult 가 없어 Harness.Box 가 닫지 못한다: 남았으면 여기서 닫는다
+                Harness.On(() => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) f.DialogResult = DialogResult.OK; });
                 Closed();
             } finally { Environment.SetEnvironmentVariable("TESSDATA_PREFIX", old); Directory.Delete(empty); }
         }
