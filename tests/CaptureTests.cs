@@ -107,8 +107,6 @@ namespace MyCapture.Tests {
             try {
                 sf = Overlay(); Press(sf, "텍스트 복사"); Drag(105, 210, 500, 350);
                 Assert.Contains("광학 문자 인식", Harness.Box());
-                // Mono 의 MessageBox 단추에는 DialogResult 가 없어 Harness.Box 가 닫지 못한다: 남았으면 여기서 닫는다
-                Harness.On(() => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) f.DialogResult = DialogResult.OK; });
                 Closed();
             } finally { Environment.SetEnvironmentVariable("TESSDATA_PREFIX", old); Directory.Delete(empty); }
         }

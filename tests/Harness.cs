@@ -51,7 +51,7 @@ namespace MyCapture.Tests {
             Wait(() => (box = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null);
             return On(() => {
                 string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-                foreach (Button b in box.Controls.OfType<Button>()) if (b.DialogResult == answer) { b.PerformClick(); break; }
+                box.DialogResult = answer;
                 return text;
             });
         }

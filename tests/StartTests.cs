@@ -14,10 +14,15 @@ namespace MyCapture.Tests {
     public class StartTests : IDisposable {
         const string Exe = "마이캡처_v2.0.3.exe";
         const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run", CmdKey = @"Software\Classes\myallcap\shell\open\command";
-        readonly string dir, home;
+        readonly string dir, home, display;
+        readonly Process x;
         Process p;
 
         public StartTests() {
+            // 띄운 프로그램은 자기 Xvfb 화면에: 시험 프로세스 자신의 같은 이름 창과 섞이지 않게.
+            // -noreset: 마지막 창이 닫힐 때 X 서버가 다시 시작하면 곧이어 띄운 프로그램이 화면을 못 연다
+            x = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -noreset -screen 0 1280x800x24 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
+            display = ":" + x.StandardOutput.ReadLine();
             dir = Path.Combine(Path.GetTempPath(), "mc-start-" + Guid.NewGuid().ToString("N"));
             home = Path.Combine(dir, "home");
             Directory.CreateDirectory(Path.Combine(home, "Desktop"));
@@ -27,6 +32,7 @@ namespace MyCapture.Tests {
 
         public void Dispose() {
             Stop();
+            x.Kill();
             try { Directory.Delete(dir, true); } catch { }
         }
 
@@ -45,24 +51,26 @@ namespace MyCapture.Tests {
         void Start(string args) {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + At(Exe) + "\" " + args) { UseShellExecute = false, WorkingDirectory = dir };
             psi.EnvironmentVariables["HOME"] = home;
+            psi.EnvironmentVariables["DISPLAY"] = display;
             p = Process.Start(psi);
         }
         void Stop() {
             try { if (p != null && !p.HasExited) { p.Kill(); p.WaitForExit(5000); } } catch { }
         }
 
-        static void Until(Func<bool> ok, string what) {
+        void Until(Func<bool> ok, string what) {
             for (int i = 0; i < 300 && !ok(); i++) Thread.Sleep(100);
-            Assert.True(ok(), "기다렸지만 없음: " + what);
+            Assert.True(ok(), "기다렸지만 없음: " + what + "\n" + Log);
         }
 
-        static string Run(string file, string args) {
+        string Run(string file, string args) {
             ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
+            psi.EnvironmentVariables["DISPLAY"] = display;
             using (Process x = Process.Start(psi)) { string o = x.StandardOutput.ReadToEnd(); x.WaitForExit(); return o; }
         }
         // 보이는 창 가운데 이름이 name 인 것. xdotool 은 한글 이름을 찾지 못해 이름은 xwininfo 로 읽는다.
         // (Mono 는 단추·글자마다 자기 글을 이름으로 단 X 창을 만든다)
-        static string Window(string name) {
+        string Window(string name) {
             HashSet<string> shown = new HashSet<string>(Run("xdotool", "search --onlyvisible --name .").Split('\n'));
             foreach (Match m in Regex.Matches(Run("xwininfo", "-root -tree"), "(0x[0-9a-f]+) \"([^\"\n]*)\"")) {
                 string id = Convert.ToInt64(m.Groups[1].Value, 16).ToString();
@@ -70,7 +78,7 @@ namespace MyCapture.Tests {
             }
             return null;
         }
-        static void Click(string name) {
+        void Click(string name) {
             string w = null;
             Until(() => (w = Window(name)) != null, "창 " + name);
             Run("xdotool", "mousemove --window " + w + " 5 5 click 1");
