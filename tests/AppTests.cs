@@ -89,6 +89,19 @@ namespace MyCapture.Tests {
             }
         }
 
+        // 단축키: Windows 가 받는 창에 보내는 WM_HOTKEY — 1 은 영역 캡처(단추 줄이 있는 고르기 창), 2 는 스크롤 범위 고르기
+        [Fact]
+        public void HotkeysOpenAreaAndScrollSelection() {
+            foreach (int id in new[] { 1, 2 }) {
+                Send(0x0312, new IntPtr(id), null);
+                Assert.True(Harness.Wait(() => Application.OpenForms.OfType<SelectForm>().Any(f => f.Visible)));
+                Assert.Equal(id == 1 ? 3 : 0, Harness.On(() => Harness.Open<SelectForm>().Controls[0].Controls.OfType<Button>().Count()));
+                System.Threading.Thread.Sleep(300);
+                Harness.Xdo("key Escape");
+                Assert.True(Harness.Wait(() => !Application.OpenForms.OfType<SelectForm>().Any()));
+            }
+        }
+
         [Fact]
         public void CopyLastAgain() {
             Harness.On(() => A.Last = null);

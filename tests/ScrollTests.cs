@@ -121,6 +121,25 @@ namespace MyCapture.Tests {
             Assert.StartsWith("화면이 내려가지 않음", j.EndReason);
         }
 
+        // 진단 모드: 녹화 폴더(정보.txt 의 범위·찍은범위, qNNNNa.png)를 App 처럼 Replay 로 ScrollJob 에 넣으면
+        // 범위 아래 찍은범위 끝(창 아래 끝)까지 — 도구줄까지 — 이어 붙인다
+        [Fact] public void DiagnosticReplay() {
+            var w = new Win(40) { Video = Rectangle.Empty };
+            string dir = System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "진단_" + Guid.NewGuid().ToString("N"))).FullName;
+            try {
+                System.IO.File.WriteAllText(System.IO.Path.Combine(dir, "정보.txt"), "범위=0,0," + Win.W + "," + (Win.H - 40) + "\n찍은범위=0,0," + Win.W + "," + Win.H + "\n");
+                for (int q = 0; ; q += 4) {
+                    w.S = 0; w.Wheel(-q);
+                    using (var b = w.Grab(Rectangle.Empty)) b.Save(System.IO.Path.Combine(dir, "q" + q.ToString("0000") + "a.png"), ImageFormat.Png);
+                    if (w.S == w.Page.Height - Win.Body) break;
+                }
+                var rp = new Replay(dir);
+                var j = new ScrollJob(rp.R, "#E0452B") { GrabFn = rp.Grab, WheelFn = rp.Wheel, UseMouse = false, SleepScale = 0, ExtendBottom = rp.RR.Bottom };
+                j.Run();
+                Check(w, j);
+            } finally { System.IO.Directory.Delete(dir, true); }
+        }
+
         static Shot Of(Bitmap b) { using (b) return Shot.Of(b); }
         static Bitmap Blocks(params int[] xy) {
             var b = new Bitmap(64, 64, PixelFormat.Format32bppRgb);
