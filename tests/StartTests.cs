@@ -161,5 +161,15 @@ namespace MyCapture.Tests {
             Until(() => !Read(Reg(RunKey)).Contains("RalmeLor_MyCapture"), "자동 실행 지움");
             Assert.False(Directory.Exists(Path.GetDirectoryName(Reg(@"Software\Classes\myallcap"))), "myallcap 이 남음");
         }
+
+        // 끝내기: 설정 창의 [나의 캡처 끝내기] 로 프로세스가 끝난다
+        [Fact]
+        public void Quit_EndsTheProcess() {
+            File.WriteAllText(At("마이캡처_설정.txt"), "first_run_done=1\nlinks_made=1\n");
+            Start("--settings");
+            Click("나의 캡처 끝내기");
+            Assert.True(p.WaitForExit(20000), "끝나지 않음\n" + Log);
+            Assert.Contains("끝내기", Log);
+        }
     }
 }
