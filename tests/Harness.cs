@@ -57,10 +57,10 @@ namespace MyCapture.Tests {
         }
 
         // 사람처럼 마우스·키보드 (xdotool), 클립보드 읽기 (xclip) — 출력을 돌려준다
-        public static string Run(string file, string args) {
-            var p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true });
-            string o = p.StandardOutput.ReadToEnd(); p.WaitForExit();
-            return o;
+        public static string Run(string file, string args, string display = null) {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 };
+            if (display != null) psi.EnvironmentVariables["DISPLAY"] = display;
+            using (var p = Process.Start(psi)) { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o; }
         }
         public static void Xdo(string args) { Run("xdotool", args); Thread.Sleep(150); }
         public static string ClipText() { return Run("xclip", "-selection clipboard -o"); }

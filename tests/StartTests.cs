@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Security;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -63,11 +62,7 @@ namespace MyCapture.Tests {
             Assert.True(ok(), "기다렸지만 없음: " + what + "\n" + Log);
         }
 
-        string Run(string file, string args) {
-            ProcessStartInfo psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
-            psi.EnvironmentVariables["DISPLAY"] = display;
-            using (Process x = Process.Start(psi)) { string o = x.StandardOutput.ReadToEnd(); x.WaitForExit(); return o; }
-        }
+        string Run(string file, string args) { return Harness.Run(file, args, display); }
         // 보이는 창 가운데 이름이 name 인 것. xdotool 은 한글 이름을 찾지 못해 이름은 xwininfo 로 읽는다.
         // (Mono 는 단추·글자마다 자기 글을 이름으로 단 X 창을 만든다)
         string Window(string name) {
