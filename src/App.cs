@@ -377,7 +377,7 @@ namespace MyCapture {
                 }
             } catch (Exception e) { busy = false; Log.W("스크롤 고르기 오류 " + e); MessageBox.Show("범위를 고르지 못했습니다: " + e.Message, "나의 캡처 v2.0.3"); return; }
 
-            if (region.Height < 60 || region.Width < 60) { busy = false; MessageBox.Show("범위가 너무 작습니다. 가로·세로 60픽셀 이상으로 골라 주세요.", "나의 캡처 v2.0.3"); return; }
+            if (region.Height < 60 || region.Width < 60) { busy = false; MessageBox.Show("범위가 너무 작습니다. 가로·세로 60픽셀 이상으로 골라 주세요.", "나의 캡처 v2.0.3"); if (wasVisible) ShowMain(); return; }
 
             ScrollJob job = new ScrollJob(region, S.Color);
             ProgressForm pf = new ProgressForm(job, region);
@@ -422,6 +422,7 @@ namespace MyCapture {
             // Wait at most 5 s. The thread is a background thread, so it cannot keep the process
             // alive.
             th.Join(5000);
+            pf.Dispose();
             if (escRegistered) Native.UnregisterHotKey(rx.Handle, 3);
             rx.Hotkey = oldHotkey;
             busy = false;

@@ -129,7 +129,8 @@ namespace MyCapture
 
         private void PaintBar(object s, PaintEventArgs e)
         {
-            e.Graphics.FillRectangle(new SolidBrush(Color.FromArgb(228, 230, 222)), 0, 0, bar.Width, bar.Height);
+            using (var back = new SolidBrush(Color.FromArgb(228, 230, 222)))
+                e.Graphics.FillRectangle(back, 0, 0, bar.Width, bar.Height);
             // This is capped at 1 so the bar never runs past its panel. For example, 15000 of
             // 30000 fills half.
             float frac = Math.Min(1f, height / (float)maxH);

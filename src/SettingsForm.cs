@@ -48,6 +48,7 @@ namespace MyCapture {
             Controls.Add(combo);
 
             Font bf = new Font("맑은 고딕", 10.5f, FontStyle.Bold);
+            Disposed += (s, e) => bf.Dispose();
             Controls.Add(UI.Lbl("테두리 색", bf, App.Ink, 16, 176, true));
             Label code = UI.Lbl("", App.FS, App.Ink, 96, 176, true);
             code.BorderStyle = BorderStyle.FixedSingle; code.BackColor = Color.White;
