@@ -149,7 +149,7 @@ class ScrollJob
             int H = R.Height;
             // The height limit is at least the region height, otherwise 40,000,000 pixels divided
             // by the width, capped at 30000. A width of 2000 gives 20000 rows.
-            maxH = System.Math.Max(H, System.Math.Min(30000, 40000000 / System.Math.Max(1, R.Width)));
+            maxH = System.Math.Max(H, System.Math.Min(AppInfo.MaxHeight, AppInfo.MaxPixels / System.Math.Max(1, R.Width)));
             Aim();
             Nap(120);
             Shot first = Grab3();
@@ -167,7 +167,7 @@ class ScrollJob
             for (;;)
             {
                 if (Cancel || StopSave) { EndReason = Cancel ? "취소" : "멈추고 복사"; break; }
-                if (st.Frames >= 600) { EndReason = "안전 장치(" + 600 + "장)"; break; }
+                if (st.Frames >= AppInfo.SafetyPages) { EndReason = "안전 장치(" + AppInfo.SafetyPages + "장)"; break; }
                 Aim();
                 // Continue rather than break, so the check at the top records the end reason.
                 if (Cancel || StopSave) continue;
@@ -252,7 +252,7 @@ class ScrollJob
             // A cancelled run builds no result.
             if (!Cancel) { st.Last(); Pages = st.Frames; Finish(st, maxH); }
         }
-        catch (Exception e) { Error = e.Message; Log.W("스크롤 오류 " + e); try { if (!Cancel && st.Height > 0) { st.Last(); Finish(st, maxH > 0 ? maxH : 30000); } } catch { } }
+        catch (Exception e) { Error = e.Message; Log.W("스크롤 오류 " + e); try { if (!Cancel && st.Height > 0) { st.Last(); Finish(st, maxH > 0 ? maxH : AppInfo.MaxHeight); } } catch { } }
         finally { if (UseMouse) Native.SetCursorPos(saved.X, saved.Y);
             Log.W("스크롤 끝 장수=" + Pages + " 결과=" + (Result == null ? "없음" : Result.Width + "x" + Result.Height)
                   + " 이유=" + EndReason + " 경고=" + Warnings + " 기다림더찍음=" + WaitGrabs + " 기다림시간다됨=" + WaitTimeouts + " 나타나는칸=" + Settled
