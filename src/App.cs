@@ -148,8 +148,8 @@ namespace MyCapture {
             // The link command line passes "%1" in quotes, so outer quotes are stripped as well as
             // spaces.
             string c = (cmd ?? "").Trim().Trim('"');
-            if (c.StartsWith("myallcap:", StringComparison.OrdinalIgnoreCase)) {
-                string rest = c.Substring("myallcap".Length + 1).TrimStart('/');
+            if (c.StartsWith(AppInfo.Scheme + ":", StringComparison.OrdinalIgnoreCase)) {
+                string rest = c.Substring(AppInfo.Scheme.Length + 1).TrimStart('/');
                 string kind = rest.Split('/', '?')[0].ToLowerInvariant();
                 // DRAMERIX 붙임판에서 색까지 골라 주면 (myallcap://area?color=c8ffcd) 바로 그 색으로 캡처한다.
                 int css = rest.IndexOf("color=", StringComparison.OrdinalIgnoreCase);
@@ -628,7 +628,7 @@ namespace MyCapture {
             try {
                 // Must match the version in the window texts. Only strictly older siblings are
                 // removed; equal or newer ones stay.
-                Version cur = new Version("2.0.3");
+                Version cur = new Version(AppInfo.Version);
                 foreach (string f in Directory.GetFiles(Path.GetDirectoryName(exe), "*.exe")) {
                     if (string.Equals(f, exe, StringComparison.OrdinalIgnoreCase)) continue;
                     Version v;

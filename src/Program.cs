@@ -17,7 +17,7 @@ namespace MyCapture
         {
             try
             {
-                Version mine = new Version("2.0.3");
+                Version mine = new Version(AppInfo.Version);
                 int mypid = Process.GetCurrentProcess().Id;
                 foreach (Process p in Process.GetProcesses())
                 {
@@ -57,7 +57,7 @@ namespace MyCapture
             {
                 if (!created)
                 {
-                    IntPtr prev = Native.FindWindow(null, "RalmeLor_MyCapture_Receiver_v1");
+                    IntPtr prev = Native.FindWindow(null, AppInfo.ReceiverTitle);
                     if (prev != IntPtr.Zero)
                     {
                         // 이미 실행 중이면 → 실행 중인 본체에 명령을 보낸다
@@ -105,7 +105,7 @@ namespace MyCapture
         public Receiver()
         {
             // This caption must match the FindWindow name a second instance searches for.
-            CreateHandle(new CreateParams { Caption = "RalmeLor_MyCapture_Receiver_v1" });
+            CreateHandle(new CreateParams { Caption = AppInfo.ReceiverTitle });
         }
 
         protected override void WndProc(ref Message m)
