@@ -182,7 +182,7 @@ namespace MyCapture
                     // A changed frame resets the stuck count.
                     stuck = 0;
                     // 같은 자리를 몇 번 더 찍어 달라진 것만 b, c로 저장
-                    int n = Save(cur, q, 'a');
+                    Save(cur, q, 'a');
                     List<Bitmap> extra = new List<Bitmap> { cur };
                     // Up to two more grabs of the same position. Each is kept only if it differs
                     // from the last kept one, so the letters can skip (a, c).
@@ -193,7 +193,7 @@ namespace MyCapture
                         if (!Diag.SameBits(g, extra[extra.Count - 1]))
                         {
                             extra.Add(g);
-                            n += Save(g, q, (char)('a' + i));
+                            Save(g, q, (char)('a' + i));
                         }
                         else
                         {
@@ -256,13 +256,12 @@ namespace MyCapture
         }
 
         // 위치 번호는 q로 쓴다 — 이름 순서가 곧 돈 순서
-        int Save(Bitmap b, int q, char v)
+        void Save(Bitmap b, int q, char v)
         {
             // Four-digit zero padding keeps ordinal name order equal to q order.
             string path = Path.Combine(Dir, "q" + q.ToString("0000") + v + ".png");
             b.Save(path, ImageFormat.Png);
             Files++;
-            return 1;
         }
     }
 

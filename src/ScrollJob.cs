@@ -75,15 +75,14 @@ class ScrollJob
                 if (n >= MaxShots) { reason = 3; break; }
                 prev = d; prevBlocks = blocks;
             }
-            var seq = new List<Shot>(g);
             int count = g.Count;
             var big = g[count-1];
             if (count > 3) WaitGrabs += count - 3;
             if (reason == 3) { WaitTimeouts++; Log.W("  멈춤 기다림 시간 다 됨 (" + count + "번 찍음)"); }
             if (reason != 1) {
-                seq[count-1].AddMotion(seq[count-2]);
-                seq[count-1].AddMotion(seq[count-3]);
-                Settled += big.SplitSettling(seq[count-3], seq[count-2]);
+                g[count-1].AddMotion(g[count-2]);
+                g[count-1].AddMotion(g[count-3]);
+                Settled += big.SplitSettling(g[count-3], g[count-2]);
             }
             int mot = big.MotionCount;
             // When over 60% of the blocks move, wait and grab again, at most twice more, then
