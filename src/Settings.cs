@@ -263,7 +263,7 @@ namespace MyCapture
         // 마지막 "스크롤 시작" 부터의 기록 (없으면 끝 60줄), 최대 max 줄
         public static System.Collections.Generic.List<string> LastScroll(int max)
         {
-            var outer = new System.Collections.Generic.List<string>();
+            var lines = new System.Collections.Generic.List<string>();
             lock (L)
                 try
                 {
@@ -273,10 +273,10 @@ namespace MyCapture
                     // With no marker, this starts 60 lines from the end. max caps the lines
                     // returned from the start.
                     if (start < 0) start = Math.Max(0, all.Length - 60);
-                    for (int i = start; i < all.Length && outer.Count < max; i++) outer.Add(all[i]);
+                    for (int i = start; i < all.Length && lines.Count < max; i++) lines.Add(all[i]);
                 }
-                catch (Exception ex) { outer.Add("(기록을 읽지 못함: " + ex.Message + ")"); }
-            return outer;
+                catch (Exception ex) { lines.Add("(기록을 읽지 못함: " + ex.Message + ")"); }
+            return lines;
         }
 
         public static void W(string s)
