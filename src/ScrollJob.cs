@@ -80,8 +80,8 @@ class ScrollJob
             if (count > 3) WaitGrabs += count - 3;
             if (reason == 3) { WaitTimeouts++; Log.W("  멈춤 기다림 시간 다 됨 (" + count + "번 찍음)"); }
             if (reason != 1) {
-                g[count-1].AddMotion(g[count-2]);
-                g[count-1].AddMotion(g[count-3]);
+                big.AddMotion(g[count-2]);
+                big.AddMotion(g[count-3]);
                 Settled += big.SplitSettling(g[count-3], g[count-2]);
             }
             int mot = big.MotionCount;
